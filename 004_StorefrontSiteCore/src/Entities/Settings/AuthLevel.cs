@@ -1,0 +1,8 @@
+namespace Storefront.Site.Core.Entities.Settings;
+
+public enum AuthLevel
+{
+    New,
+    Simple,
+    Authenticated
+}

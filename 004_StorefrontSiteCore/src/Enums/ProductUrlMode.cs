@@ -1,0 +1,7 @@
+namespace Storefront.Site.Core.Enums;
+
+public enum ProductUrlMode
+{
+    ProductWithAlias = 1,
+    OnlyAlias = 2
+}

@@ -1,0 +1,7 @@
+namespace Storefront.Site.Core.Extensions;
+
+public enum ParameterPick
+{
+    First,
+    Last
+}
