@@ -77,7 +77,7 @@ public class StoreComponent : IScriptCustomFunction
             template = GetParsedTemplate(currentContext, callerContext);
         }
 
-        ScriptObject? storeVariables = null;
+        IScriptObject? storeVariables = null;
 
         // Inherit of variables
         if (_componentCreation.InheritVariables == false)

@@ -5,6 +5,6 @@ namespace Storefront.Shared.Enums
         /// <summary>
         /// The member name appears in cache keys, so renaming a member changes those keys.
         /// </summary>
-        Api, Site, Render, Files
+        Api, Site, Render, Files, RenderApi, Core, core, SharePoint
     }
 }

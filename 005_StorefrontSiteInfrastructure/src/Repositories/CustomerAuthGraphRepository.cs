@@ -36,7 +36,7 @@ public class CustomerAuthGraphRepository(IGraphQlClient graphQlClient) : ICustom
 
         return new CustomerAccessToken
         {
-            Tipo = customerToken.CustomerAccessToken.Type,
+            Tipo = (Storefront.Shared.Enums.LoginTypeEnum)customerToken.CustomerAccessToken.Type,
             UsuarioId = customerToken.CustomerAccessToken.CustomerId
         };
     }

@@ -104,11 +104,11 @@ public class TemplateRepository(HttpClient httpClient, ICacheHelper cacheHelper)
             // service.
             try
             { 
-                string? text = _cache.GetSync<string>(key);
+                string? cachedText = _cache.GetSync<string>(key);
                 // Only a null means a miss. An empty string from the cache is returned as a hit.
-                if (!Equals(text, null))
+                if (!Equals(cachedText, null))
                 {
-                    return (Result<string>)text;
+                    return (Result<string>)cachedText;
                 }
             }
             catch (Exception ex)
