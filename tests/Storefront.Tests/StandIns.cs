@@ -1,0 +1,30 @@
+extern alias FileService;
+extern alias RenderApi;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Storefront.Tests;
+
+/// <summary>
+/// The stand-ins and programs the tests run against, started once for the whole run: the file
+/// service on a real port (TemplateRepository sends synchronously), the render service in memory.
+/// </summary>
+public static class StandIns
+{
+    private static readonly Lazy<string> _fileService = new(() => Listen(new WebApplicationFactory<FileService::Program>()));
+    private static readonly Lazy<WebApplicationFactory<RenderApi::Program>> _renderApi = new(() =>
+        new WebApplicationFactory<RenderApi::Program>().WithWebHostBuilder(b => b.UseSetting("FileService:BaseUrl", FileServiceUrl)));
+
+    public static string FileServiceUrl => _fileService.Value;
+    public static WebApplicationFactory<RenderApi::Program> RenderApi => _renderApi.Value;
+
+    public static string Listen<T>(WebApplicationFactory<T> factory) where T : class
+    {
+        factory.UseKestrel(0);
+        factory.StartServer();
+        return factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First() + "/";
+    }
+}
