@@ -23,7 +23,7 @@ public class CustomerAuthGraphRepository(IGraphQlClient graphQlClient) : ICustom
                 validUntil
                 customerId
               }
-            }", new { CustomerAccessToken = token });
+            }", new { customerAccessToken = token });
 
         // A failed call and a response without token details both give null, so callers can't tell
         // an invalid token from an API failure.
