@@ -1,6 +1,7 @@
 // Stand-in for the shop's file service, which can't be had here: it answers a store's theme files
 // from the folder Files:Root, laid out store/theme/area/path, as TemplateRepository asks for them:
 // GET files/{store}/{area}/{path}?theme=…; a missing file answers 404 {"error":{"message":…}}.
+// GET files/{store}/last-commit-date?theme=… answers {"date": …}.
 using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -17,6 +18,15 @@ app.MapGet("/files/{store}/{area}/{**path}", (string store, string area, string 
     }
 
     return Results.File(file, contentTypes.TryGetContentType(file, out var type) ? type : "text/plain");
+});
+
+// When the store's theme last changed: the newest modification time under its folder.
+app.MapGet("/files/{store}/last-commit-date", (string store, string? theme) =>
+{
+    var folder = new DirectoryInfo(Path.Combine(root, store, theme ?? ""));
+    return folder.Exists
+        ? Results.Json(new { date = folder.EnumerateFiles("*", SearchOption.AllDirectories).Max(f => (DateTime?)f.LastWriteTimeUtc) ?? folder.LastWriteTimeUtc })
+        : Results.Json(new { error = new { message = $"Theme {theme} of {store} not found." } }, statusCode: 404);
 });
 
 app.Run();

@@ -42,7 +42,7 @@ public class RenderApiTests
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Contains("<h1>Demo Shop</h1><p class=\"preview\">preview</p>", html);
         Assert.Contains("<h2>Welcome Demo Store</h2>", html);
-        Assert.Contains("<div class=\"product\">Red Shoe <span class=\"price\">R$ 99.9</span>", html);
+        Assert.Contains("Red Shoe</a> <span class=\"price\">R$ 99.9</span>", html);
         Assert.Contains("<p class=\"shoes\">2 shoes</p>", html);
         Assert.Contains("\"category\":\"shirts\"", html);
         Assert.Contains("console.log(\"store\",store)", html);
@@ -89,7 +89,7 @@ public class RenderApiTests
         var (status, html) = await Post($"/snippet?{Theme}&path=product_list.html", Data);
 
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.StartsWith("<ul><li><div class=\"product\">Red Shoe", html);
+        Assert.StartsWith("<ul><li><div class=\"product\"><a href=\"/produto/\">Red Shoe</a>", html);
     }
 
     [Fact]
