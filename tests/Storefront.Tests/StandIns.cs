@@ -1,5 +1,6 @@
 extern alias FileService;
 extern alias RenderApi;
+extern alias SiteWeb;
 extern alias StorefrontApi;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -7,7 +8,9 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Storefront.Site.Core.Entities.Settings;
+using Storefront.Site.Core.Interfaces.Repositories;
 using Storefront.Site.Infrastructure.Clients;
+using Storefront.Site.Infrastructure.Repositories;
 
 namespace Storefront.Tests;
 
@@ -35,6 +38,25 @@ public static class StandIns
             .ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler());
         return new GraphQlClient(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), new Store { IsLocal = true });
     }
+
+    /// <summary>
+    /// The web site's own Program, its API and render clients sent to the stand-ins; settings such
+    /// as ("Store:IsLocal", "false") are laid over its appsettings.
+    /// </summary>
+    public static WebApplicationFactory<SiteWeb::Program> Site(params (string Key, string Value)[] settings) =>
+        new WebApplicationFactory<SiteWeb::Program>().WithWebHostBuilder(b =>
+        {
+            b.UseSetting("FileService:BaseUrl", FileServiceUrl);
+            foreach (var (key, value) in settings) b.UseSetting(key, value);
+            b.ConfigureServices(services =>
+            {
+                services.AddHttpClient("StorefrontAPI").ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler());
+                services.AddHttpClient<IRenderRepository, RenderRepository>().ConfigurePrimaryHttpMessageHandler(() => RenderApi.Server.CreateHandler());
+            });
+        });
+
+    public static HttpClient Browser(this WebApplicationFactory<SiteWeb::Program> site) =>
+        site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
     public static string Listen<T>(WebApplicationFactory<T> factory) where T : class
     {
