@@ -5,6 +5,8 @@ using Storefront.Site.Core.Interfaces.Clients;
 using Storefront.Site.Core.Interfaces.Entities;
 using Storefront.Site.Core.Interfaces.Repositories;
 using Storefront.Site.Core.Interfaces.Services;
+using Storefront.Site.Core.Middlewares;
+using Storefront.Site.Core.RequestHandlers;
 using Storefront.Site.Core.Services;
 using Storefront.Site.Infrastructure.Clients;
 using Storefront.Site.Infrastructure.Repositories;
@@ -27,6 +29,10 @@ builder.Services.AddScoped<ISettingsRepository, SettingsRepository>();
 builder.Services.AddScoped<IPageService, PageService>();
 builder.Services.AddScoped<IRouteService, RouteService>();
 builder.Services.AddScoped<IPartnerService, PartnerService>();
+builder.Services.AddScoped<ICustomerAuthRepository, CustomerAuthGraphRepository>();
+builder.Services.AddScoped<CustomerAuthService>();
+builder.Services.AddScoped<CheckoutPageService>();
+builder.Services.AddScoped<CheckoutRequestHandler>();
 
 // The store of this request: the configured one, with the partner that the cookie carries.
 builder.Services.AddScoped<IStore>(services =>
@@ -51,6 +57,19 @@ app.Use(async (context, next) =>
     store.PageSettings = (await files.GetSettings<List<PageSetting>>("pages.json")).Content;
     var lastCommit = await files.GetLastCommitDate();
     store.LastModified = lastCommit.IsSuccess ? lastCommit.Content : null;
+    await next(context);
+});
+app.UseMiddleware<CheckoutValidationMiddleware>();
+// Checkout, login, account and partner pages that the store's pages.json routes.
+app.Use(async (context, next) =>
+{
+    var checkout = context.RequestServices.GetRequiredService<CheckoutRequestHandler>();
+    if (checkout.Condition(context))
+    {
+        await checkout.Handle(context);
+        return;
+    }
+
     await next(context);
 });
 

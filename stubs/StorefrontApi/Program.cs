@@ -150,7 +150,7 @@ var schema = Schema.For(File.ReadAllText(Path.Combine(root, "schema.graphql")), 
         ? new Dictionary<string, object?> { ["customerId"] = (long)customer["customerId"]!, ["name"] = (string?)customer["name"], ["email"] = (string?)customer["email"] }
         : null);
     Resolve("Query", "checkoutLite", c => { lock (data) return CheckoutView(Checkout(c.GetArgument<Guid>("checkoutId"))); });
-    Resolve("Query", "checkout", c => { lock (data) return CheckoutView(Checkout(c.GetArgument<Guid>("checkoutId"))); });
+    Resolve("Query", "checkout", c => { lock (data) return CheckoutView(Checkout(c.GetArgument<Guid?>("checkoutId") ?? Guid.Empty)); });
     // The clone is a new open checkout with the same products and no customer yet.
     Resolve("Mutation", "checkoutClone", c =>
     {

@@ -55,8 +55,9 @@ public static class StandIns
             });
         });
 
-    public static HttpClient Browser(this WebApplicationFactory<SiteWeb::Program> site) =>
-        site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+    /// <summary>A client that follows no redirect; with handleCookies off, each request sends only its own Cookie header.</summary>
+    public static HttpClient Browser(this WebApplicationFactory<SiteWeb::Program> site, bool handleCookies = false) =>
+        site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = handleCookies });
 
     public static string Listen<T>(WebApplicationFactory<T> factory) where T : class
     {

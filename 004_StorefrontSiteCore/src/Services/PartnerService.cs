@@ -184,7 +184,7 @@ namespace Storefront.Site.Core.Services
                 {
                     Path = "/",
                     Expires = DateTime.UtcNow.AddMinutes(expirationInMinutes),
-                    Domain = FormatCookieDomain(_httpContextAccessor.HttpContext.Request.Host.Value)
+                    Domain = FormatCookieDomain(_httpContextAccessor.HttpContext.Request.Host.Host)
                 });
         }
 

@@ -29,6 +29,7 @@ public class RouterController(IRouteService routeService, IPageService pageServi
             PageKind.PRODUCT => await ValidateProductRedirectAsync(path, navigation.BuildAttributeSelection(), uri.ProductAlias, uri.ProductCategoriesIds),
             PageKind.HOTSITE => Html(await BuildHotsitePage(path, navigation, uri.HotsiteSubtype)),
             PageKind.BUY_LIST => Html(await BuildBuylistPage(path)),
+            PageKind.PARTNER => await CheckPartnerRedirectAsync(path, uri.PartnerSubtype, navigation.Redirect, Request.QueryString.Value),
             PageKind.REDIRECT => uri.RedirectCode == "302" ? Redirect(uri.RedirectUrl!) : RedirectPermanent(uri.RedirectUrl!),
             _ => await CheckRootForFiles(path),
         };

@@ -62,7 +62,7 @@ namespace Storefront.Site.Core.Entities.Settings
         /// </summary>
         public PageSetting GetPageSetting(string url)
         {
-            var setting = PageSettings.FirstOrDefault(x => x.Url?.Trim('/').Equals(url, StringComparison.InvariantCultureIgnoreCase) ?? false);
+            var setting = PageSettings?.FirstOrDefault(x => x.Url?.Trim('/').Equals(url, StringComparison.InvariantCultureIgnoreCase) ?? false);
             if (setting is null)
             {
                 return null;
