@@ -77,11 +77,13 @@ public class SiteCheckoutTests
         var deployed = StandIns.Site(("Store:IsLocal", "false"), ("Store:StorefrontCheckout", "false")).Browser();
 
         var closed = await Get(deployed, "/empresa-fechada");
-        var open = await Get(deployed, "/clube-corrida");
+        var open = await Get(deployed, "http://localhost:5501/clube-corrida");
         var checkout = await Get(deployed, "/checkout");
 
         Assert.Equal("http://localhost:5501/Parceiros/Fechado", closed.Location);
-        var expires = DateTime.Parse(open.Cookies.Single(c => c.StartsWith("sf_partner_access_token")).Split("expires=")[1].Split(';')[0]).ToUniversalTime();
+        var partnerCookie = open.Cookies.Single(c => c.StartsWith("sf_partner_access_token"));
+        Assert.Contains("domain=localhost;", partnerCookie);
+        var expires = DateTime.Parse(partnerCookie.Split("expires=")[1].Split(';')[0]).ToUniversalTime();
         Assert.InRange(expires - DateTime.UtcNow, TimeSpan.FromMinutes(29), TimeSpan.FromMinutes(31));
         Assert.DoesNotContain(checkout.Cookies, c => c.StartsWith("carrinho-id"));
         Assert.Contains("<main class=\"not-found\">", checkout.Body);
