@@ -74,7 +74,6 @@ object PartnerView(JsonNode partner) => new Dictionary<string, object?>
 object Uri(string url)
 {
     url = url.Trim('/');
-    var answer = new Dictionary<string, object?> { ["kind"] = "NOT_FOUND" };
     if (All("redirects").FirstOrDefault(r => Same(r["url"], url)) is { } redirect)
         return new Dictionary<string, object?> { ["kind"] = "REDIRECT", ["redirectUrl"] = (string?)redirect["redirectUrl"], ["redirectCode"] = (string?)redirect["redirectCode"] };
     if (All("hotsites").FirstOrDefault(h => Same(h["url"], url)) is { } hotsite)
@@ -85,7 +84,7 @@ object Uri(string url)
         return new Dictionary<string, object?> { ["kind"] = "PRODUCT", ["productAlias"] = (string?)product["alias"], ["productCategoriesIds"] = product["categoryIds"]!.AsArray().Select(id => (int)id!).ToList() };
     if (All("partners").FirstOrDefault(p => Same(p["alias"], url) || Same("parceiros/" + p["alias"], url)) is { } partner)
         return new Dictionary<string, object?> { ["kind"] = "PARTNER", ["partnerSubtype"] = (string?)partner["type"] };
-    return answer;
+    return new Dictionary<string, object?> { ["kind"] = "NOT_FOUND" };
 }
 
 JsonNode? Customer(string token) => All("customers").FirstOrDefault(c => Same(c["customerAccessToken"], token));
