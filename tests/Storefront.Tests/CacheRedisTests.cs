@@ -9,14 +9,14 @@ namespace Storefront.Tests;
 
 public class CacheRedisTests
 {
+    private static readonly ServiceProvider Services = new ServiceCollection().AddCacheHelper(new ConfigurationBuilder()
+        .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Redis"] = "localhost:6379" }).Build()).BuildServiceProvider();
+
     [Fact]
     public async Task The_removal_helpers_drop_exactly_the_keys_under_their_prefix_on_redis()
     {
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Redis"] = "localhost:6379" }).Build();
-        var services = new ServiceCollection().AddCacheHelper(configuration).BuildServiceProvider();
-        var cache = services.GetRequiredService<ICacheHelper>();
-        var redis = services.GetRequiredService<IConnectionMultiplexer>().GetDatabase();
+        var cache = Services.GetRequiredService<ICacheHelper>();
+        var redis = Services.GetRequiredService<IConnectionMultiplexer>().GetDatabase();
         var host = $"Shop-{Guid.NewGuid():N}.example";
         string[] keys =
         [
@@ -42,5 +42,21 @@ public class CacheRedisTests
         Assert.Equal("000001", await Left());
         await cache.RemoveByKey(keys[5]);
         Assert.Equal("000000", await Left());
+    }
+
+    [Fact]
+    public async Task A_key_is_read_as_written_and_a_missing_value_type_is_fetched_and_cached()
+    {
+        var cache = Services.GetRequiredService<ICacheHelper>();
+        var key = $"Storefront-Shop-{Guid.NewGuid():N}";
+        var calls = 0;
+        Task<int> Source() => Task.FromResult(++calls == 1 ? 7 : -1);
+
+        await cache.Set(key, "cached");
+
+        Assert.Equal("cached", await cache.Get<string>(key));
+        Assert.Equal(7, await cache.GetOrSetAsync(key + "-Count", Source));
+        Assert.Equal(7, await cache.GetOrSetAsync(key + "-Count", Source));
+        Assert.Equal(1, calls);
     }
 }

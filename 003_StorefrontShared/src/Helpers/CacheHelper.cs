@@ -42,8 +42,7 @@ namespace Storefront.Shared.Helpers
 
         /// <summary>
         /// When no cache is registered, or on any read or deserialize error, the default value is
-        /// returned, so callers see a cache miss. The key is not lowercased here, unlike in the
-        /// setters.
+        /// returned, so callers see a cache miss. The key is lowercased here, as in the setters.
         /// </summary>
         public async Task<T> Get<T>(string cacheKey)
         {
@@ -54,7 +53,7 @@ namespace Storefront.Shared.Helpers
 
             try
             {
-                var cacheContent = await _dcache.GetStringAsync(cacheKey);
+                var cacheContent = await _dcache.GetStringAsync(cacheKey.ToLower());
 
                 if (!string.IsNullOrWhiteSpace(cacheContent))
                 {
@@ -80,7 +79,7 @@ namespace Storefront.Shared.Helpers
 
             try
             {
-                var cacheContent = _dcache.GetString(cacheKey);
+                var cacheContent = _dcache.GetString(cacheKey.ToLower());
 
                 if (!string.IsNullOrWhiteSpace(cacheContent))
                 {
@@ -104,7 +103,7 @@ namespace Storefront.Shared.Helpers
 
             try
             {
-                var cacheContent = await _dcache.GetStringAsync(cacheKey);
+                var cacheContent = await _dcache.GetStringAsync(cacheKey.ToLower());
 
                 if (!string.IsNullOrWhiteSpace(cacheContent))
                 {
@@ -158,15 +157,16 @@ namespace Storefront.Shared.Helpers
         }
 
         /// <summary>
-        /// A cached default value, such as 0 for a value type, counts as a hit because it is not
-        /// null. A null result from the source is still serialized and stored.
+        /// A miss is told by the untyped getter's null, so a cached default value, such as 0 for a
+        /// value type, still counts as a hit. A null result from the source is still serialized and
+        /// stored.
         /// </summary>
         public async Task<T> GetOrSetAsync<T>(string key, Func<Task<T>> getSourceData, TimeSpan? absoluteExpiration = null, TimeSpan? slidingExpiration = null)
         {
-            var data = await Get<T>(key);
+            var data = await Get(key, typeof(T));
             if (data != null)
             {
-                return data;
+                return (T)data;
             }
 
             var result = await getSourceData();
@@ -206,7 +206,7 @@ namespace Storefront.Shared.Helpers
 
         public async Task RemoveByKey(string key)
         {
-            await _dcache.RemoveAsync(key);
+            await _dcache.RemoveAsync(key.ToLower());
         }
 
         private DistributedCacheEntryOptions GetDCacheOptionsOrDefault(TimeSpan? absoluteExpiration = null, TimeSpan? slidingExpiration = null)

@@ -36,7 +36,7 @@ public interface ICacheHelper
             var hashedParamsComputed = serializedHashedParams.ComputeSha1Hash();
             storeNameKey += $"-{hashedParamsComputed}";
         }
-        // Lowercasing makes keys case-insensitive, and the setters also lowercase their keys.
+        // Lowercasing makes keys case-insensitive, and the getters and setters also lowercase their keys.
         return storeNameKey.ToLower();
 
     }
