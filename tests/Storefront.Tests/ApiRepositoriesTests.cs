@@ -25,6 +25,17 @@ public class ApiRepositoriesTests
     }
 
     [Fact]
+    public async Task A_url_whose_kind_the_api_does_not_know_is_a_failed_result()
+    {
+        var client = StandIns.ApiClient(new StandIns.ApiAnswering("\"Url\":\"sem-tipo\"", "{\"data\":{\"uri\":null}}"));
+
+        var result = await new UriRepository(client).GetUriKindAsync(new UriInput { Url = "sem-tipo" });
+
+        Assert.True(result.IsFailed);
+        Assert.Equal(404, result.ErrorStatusCode);
+    }
+
+    [Fact]
     public async Task The_uri_repository_reads_redirects_and_hotsite_subtypes()
     {
         var repository = new UriRepository(StandIns.ApiClient());

@@ -52,7 +52,7 @@ public class SiteCheckoutTests
         var link = await browser.GetAsync("/parceiros/clube-corrida?redirect=/calcados&utm=x");
         var page = await browser.GetStringAsync("/calcados");
 
-        Assert.Equal((HttpStatusCode.MovedPermanently, "/calcados?utm=x"), (link.StatusCode, link.Headers.Location?.ToString()));
+        Assert.Equal((HttpStatusCode.Redirect, "/calcados?utm=x"), (link.StatusCode, link.Headers.Location?.ToString()));
         Assert.Contains(link.Headers.GetValues("Set-Cookie"), c => c.StartsWith("sf_partner_access_token=partner-open-token;"));
         Assert.Contains("<p class=\"partner\">Parceiro: Clube de Corrida</p>", page);
         Assert.Contains("Tênis de Corrida Vermelho</a> <span class=\"price\">R$ 269.91</span>", page);
@@ -66,7 +66,7 @@ public class SiteCheckoutTests
         var (status, _, location, cookies) = await Get(Local, link);
         var partnerPage = await Get(Local, location!);
 
-        Assert.Equal((HttpStatusCode.MovedPermanently, page), (status, location));
+        Assert.Equal((HttpStatusCode.Redirect, page), (status, location));
         Assert.DoesNotContain(cookies, c => c.StartsWith("sf_partner_access_token"));
         Assert.Contains("<main class=\"partner ", partnerPage.Body);
     }
@@ -131,13 +131,15 @@ public class SiteCheckoutTests
     {
         var existing = await Get(Local, "/checkout", "carrinho-id=" + OpenCart);
         var fresh = await Get(Local, "/checkout");
+        var completed = await Get(Local, "/checkout", "carrinho-id=" + CompletedCart);
 
         Assert.Equal("true", (await Local.GetAsync("/checkout")).Headers.GetValues("X-Storefront-Checkout").Single());
         Assert.Contains("<h2>Loja Demo - Carrinho</h2>", existing.Body);
         Assert.Contains("<p class=\"item\">1 x Tênis de Corrida Vermelho", existing.Body);
         Assert.Contains("<a href=\"https://localhost/checkout/complete\">Finalizar</a>", existing.Body);
-        Assert.NotNull(Cart(fresh.Cookies));
+        Assert.Single(fresh.Cookies, c => c.StartsWith("carrinho-id=") && !c.StartsWith("carrinho-id=;"));
         Assert.Contains("<p class=\"empty\">Carrinho vazio</p>", fresh.Body);
+        Assert.Contains("<p class=\"empty\">Carrinho vazio</p>", completed.Body);
     }
 
     [Theory]

@@ -1,9 +1,14 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Storefront.Site.Core.DTOs.Uris;
 using Storefront.Site.Core.Entities.Settings;
 using Storefront.Site.Core.Entities.Uris;
 using Storefront.Site.Core.Extensions;
+using Storefront.Site.Core.Services;
+using Storefront.Site.Infrastructure.Repositories;
 
 namespace Storefront.Tests;
 
@@ -70,6 +75,34 @@ public class SitePagesTests
             Assert.Contains("<li>Cor: Vermelho</li>", html);
             Assert.Contains("/* reviews */", html);
         }
+    }
+
+    [Theory]
+    [InlineData("\"Url\":\"sem-tipo\"", "{\"data\":{\"uri\":null}}", "/produto/sem-tipo", "<main class=\"not-found\">")]
+    [InlineData("productCategories{", "{\"data\":{\"product\":null}}", "/produto/tenis-corrida-vermelho-101", "<main class=\"product\"><h2>Tênis de Corrida Vermelho</h2>")]
+    public async Task A_product_url_without_a_kind_or_categories_from_the_api_still_answers_a_page(string marker, string answer, string url, string page)
+    {
+        var client = StandIns.Site().WithWebHostBuilder(b => b.ConfigureServices(s =>
+            s.AddHttpClient("StorefrontAPI").ConfigurePrimaryHttpMessageHandler(() => new StandIns.ApiAnswering(marker, answer)))).Browser();
+
+        var (status, html, _) = await Get(client, url);
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Contains(page, html);
+    }
+
+    [Fact]
+    public async Task Without_a_cache_helper_a_deployed_store_still_verifies_routes_and_sets_the_partner_cookie()
+    {
+        var store = new Store { StoreName = "demo", Theme = "default", IsLocal = false };
+        var context = new DefaultHttpContext();
+
+        var route = await new RouteService(new UriRepository(StandIns.ApiClient()), store).VerifyRouteAsync("calcados");
+        await new PartnerService(new QueryResultRepository(StandIns.ApiClient()), new SettingsRepository(StandIns.ApiClient()),
+            new HttpContextAccessor { HttpContext = context }, store).HandleOpenPartnerAsync("clube-corrida");
+
+        Assert.Equal(PageKind.HOTSITE, route.Content?.Kind);
+        Assert.StartsWith("sf_partner_access_token=partner-open-token;", context.Response.Headers.SetCookie.ToString());
     }
 
     [Fact]
@@ -206,7 +239,7 @@ public class SitePagesTests
     {
         var navigation = new NavigationInput { Filtro = ["Cor__Azul", "12:40", "broken", "Tamanho__42"], PrecoPor = "10.5;99,9" };
 
-        Assert.Equal(["Cor=Azul", "12=40"], navigation.BuildFilters().Select(f => $"{f.field}={string.Join(",", f.values)}"));
+        Assert.Equal(["Cor=Azul", "12=40", "Tamanho=42"], navigation.BuildFilters().Select(f => $"{f.field}={string.Join(",", f.values)}"));
         Assert.Equal((10.5m, 99.9m), navigation.BuildPriceFilter());
         Assert.Equal(((decimal?)null, (decimal?)null), new NavigationInput { PrecoPor = "abc" }.BuildPriceFilter());
         Assert.Equal((5m, (decimal?)null), new NavigationInput { PrecoPor = "5" }.BuildPriceFilter());

@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
+using System.Net;
+using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Storefront.Site.Core.Entities.Settings;
 using Storefront.Site.Core.Interfaces.Repositories;
@@ -30,12 +32,12 @@ public static class StandIns
     public static WebApplicationFactory<StorefrontApi::Program> Api => _api.Value;
     public static WebApplicationFactory<RenderApi::Program> RenderApi => _renderApi.Value;
 
-    /// <summary>The project's GraphQL client on the "StorefrontAPI" named client, sent to the API stand-in.</summary>
-    public static GraphQlClient ApiClient()
+    /// <summary>The project's GraphQL client on the "StorefrontAPI" named client, sent to the API stand-in or the handler given.</summary>
+    public static GraphQlClient ApiClient(HttpMessageHandler? handler = null)
     {
         var services = new ServiceCollection();
         services.AddHttpClient("StorefrontAPI", c => c.BaseAddress = Api.Server.BaseAddress)
-            .ConfigurePrimaryHttpMessageHandler(() => Api.Server.CreateHandler());
+            .ConfigurePrimaryHttpMessageHandler(() => handler ?? Api.Server.CreateHandler());
         return new GraphQlClient(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), new Store { IsLocal = true });
     }
 
@@ -58,6 +60,15 @@ public static class StandIns
     /// <summary>A client that follows no redirect; with handleCookies off, each request sends only its own Cookie header.</summary>
     public static HttpClient Browser(this WebApplicationFactory<SiteWeb::Program> site, bool handleCookies = false) =>
         site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, HandleCookies = handleCookies });
+
+    /// <summary>Answers its own JSON to the API requests whose body holds the marker, and hands the others to the API stand-in.</summary>
+    public sealed class ApiAnswering(string marker, string answer) : DelegatingHandler(Api.Server.CreateHandler())
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            (await request.Content!.ReadAsStringAsync(cancellationToken)).Contains(marker)
+                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(answer, Encoding.UTF8, "application/json") }
+                : await base.SendAsync(request, cancellationToken);
+    }
 
     public static string Listen<T>(WebApplicationFactory<T> factory) where T : class
     {

@@ -122,7 +122,7 @@ public class BaseController : Controller
 
         var urlVerificationResult = await _routeService.VerifyRouteAsync(url);
 
-        if (urlVerificationResult.Content.Kind == PageKind.REDIRECT)
+        if (urlVerificationResult.IsSuccess && urlVerificationResult.Content.Kind == PageKind.REDIRECT)
         {
             return urlVerificationResult.Content.RedirectCode.Equals("302") ? Redirect(urlVerificationResult.Content.RedirectUrl) : RedirectPermanent(urlVerificationResult.Content.RedirectUrl);
         }
@@ -277,6 +277,6 @@ public class BaseController : Controller
             redirectUrl = $"/{queryString}";
         }
 
-        return RedirectPermanent(redirectUrl);
+        return Redirect(redirectUrl);
     }
 }

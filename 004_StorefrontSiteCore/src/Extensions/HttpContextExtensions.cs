@@ -11,8 +11,8 @@ public static class HttpContextExtensions
 
     public static bool IsSuccessStatusCode(this HttpContext context)
     {
-        // The range includes 300 as well as 2xx.
-        return context.Response.StatusCode is >= 200 and <= 300;
+        // Only 2xx counts; 300 and above are redirects or errors.
+        return context.Response.StatusCode is >= 200 and < 300;
     }
 
     public static bool IsHeadMethod(this HttpContext context)

@@ -95,7 +95,9 @@ public class CheckoutValidationMiddleware
         void CreateCartCookie(Guid cookieValue)
         {
             // Deleting before appending clears any older cookie, then sets a new one on the root
-            // path that client scripts can read (HttpOnly is false).
+            // path that client scripts can read (HttpOnly is false). The id is also kept for this
+            // request, so the checkout page uses the same cart.
+            context.Items["carrinho-id"] = cookieValue;
             context.Response.Cookies.Delete("carrinho-id");
             context.Response.Cookies.Append("carrinho-id", cookieValue.ToString(), new CookieOptions
             {

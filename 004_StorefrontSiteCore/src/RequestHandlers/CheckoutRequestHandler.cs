@@ -125,9 +125,14 @@ public class CheckoutRequestHandler
         async Task<Result<string>> BuildCheckoutPage(Entities.Settings.PageSetting pageSetting, Entities.Settings.Route route, string? customerAccessToken)
         {
             Guid cartoriaId;
-            // A missing or unparsable cart cookie gets a fresh id, which is written back so later
+            // The cart that the validation middleware issued for this request comes first; else a
+            // missing or unparsable cart cookie gets a fresh id, which is written back so later
             // requests reuse the same cart.
-            if (context.Request.Cookies.TryGetValue("carrinho-id", out var cookieValue) && Guid.TryParse(cookieValue, out var cookieGuid))
+            if (context.Items["carrinho-id"] is Guid issuedGuid)
+            {
+                cartoriaId = issuedGuid;
+            }
+            else if (context.Request.Cookies.TryGetValue("carrinho-id", out var cookieValue) && Guid.TryParse(cookieValue, out var cookieGuid))
             {
                 cartoriaId = cookieGuid;
             }

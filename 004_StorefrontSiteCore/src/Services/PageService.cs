@@ -678,8 +678,8 @@ public class PageService : IPageService
 
         using var doc = JsonDocument.Parse(result.Content.ToString());
 
-        if (doc.RootElement.TryGetProperty("product", out var product) &&
-            product.TryGetProperty("productCategories", out var productCategories))
+        if (doc.RootElement.TryGetProperty("product", out var product) && product.ValueKind == JsonValueKind.Object &&
+            product.TryGetProperty("productCategories", out var productCategories) && productCategories.ValueKind == JsonValueKind.Array)
         {
             var ids = new List<int>();
 

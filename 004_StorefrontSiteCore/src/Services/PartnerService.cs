@@ -26,7 +26,7 @@ namespace Storefront.Site.Core.Services
 
         /// <summary>
         /// The cache helper may be null when the legacy constructor is used; only the non-local
-        /// path of SetPartnerAccessTokenCookie reads it.
+        /// path of SetPartnerAccessTokenCookie reads it, and skips it when null.
         /// </summary>
         public PartnerService(IQueryResultRepository queryResultRepository, ISettingsRepository settingsRepositor, IHttpContextAccessor httpContextAccessor, IStore store, ICacheHelper cacheHelper)
         {
@@ -149,7 +149,7 @@ namespace Storefront.Site.Core.Services
             }
 
             string cacheKey = ICacheHelper.GetKey(_store.StoreName, EnumProject.core, new[] { "configuration", "partner-cookie-expiration" });
-            ShopSetting? setting = await _cacheHelper.Get<ShopSetting>(cacheKey);
+            ShopSetting? setting = _cacheHelper == null ? null : await _cacheHelper.Get<ShopSetting>(cacheKey);
 
             // On a cache miss the setting is read from the repository; a failed read leaves it
             // null and the default applies.
@@ -167,7 +167,8 @@ namespace Storefront.Site.Core.Services
             if (setting is not null && int.TryParse(setting.Value, out int expirationConfigMinutes))
             {
                 expirationInMinutes = expirationConfigMinutes;
-                await _cacheHelper.Set(cacheKey, setting, TimeSpan.FromMinutes(120), TimeSpan.FromMinutes(30));
+                if (_cacheHelper != null)
+                    await _cacheHelper.Set(cacheKey, setting, TimeSpan.FromMinutes(120), TimeSpan.FromMinutes(30));
             }
 
             SetPartnerCookieWithExpiration(partnerAccessToken, expirationInMinutes);
@@ -269,13 +270,12 @@ namespace Storefront.Site.Core.Services
                        .Replace("hlog.", string.Empty)
                        .Replace("/", string.Empty));
 
-            // These checks need a leading dot, which the stripping above does not produce, so this
-            // branch runs only for hosts that already start with one.
-            if (host.StartsWith(".lojas.")
-                || host.StartsWith(".loja.")
-                || host.StartsWith(".shop.")
-                || host.StartsWith(".portalvendas.")
-                || host.StartsWith(".marketplace."))
+            // A host that starts with one of these store subdomains loses it.
+            if (host.StartsWith("lojas.")
+                || host.StartsWith("loja.")
+                || host.StartsWith("shop.")
+                || host.StartsWith("portalvendas.")
+                || host.StartsWith("marketplace."))
             {
                 host = string.Concat(host.Replace("lojas.", string.Empty)
                            .Replace("loja.", string.Empty)

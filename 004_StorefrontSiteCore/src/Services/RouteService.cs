@@ -18,7 +18,7 @@ namespace Storefront.Site.Core.Services
     {
         /// <summary>
         /// Cache helper may be null through the legacy constructor; it is used only for non-local
-        /// stores.
+        /// stores, and only when present.
         /// </summary>
         private readonly IUriRepository _uriRepository;
         private readonly ICacheHelper _cacheHelper;
@@ -56,7 +56,7 @@ namespace Storefront.Site.Core.Services
                 {
                     string? cacheKey = null;
 
-                    if (!_store.IsLocal)
+                    if (!_store.IsLocal && _cacheHelper != null)
                     {
                         using (MiniProfiler.Current.Step("Cache search"))
                         {
@@ -99,9 +99,8 @@ namespace Storefront.Site.Core.Services
                             return Result.Error<SiteUriKind>(dataResult.ErrorMessage, dataResult.Exception);
                         }
 
-                        // cacheKey is non-null here because it is set under the same non-local
-                        // condition.
-                        if (!_store.IsLocal)
+                        // cacheKey is non-null here because it is set under the same condition.
+                        if (!_store.IsLocal && _cacheHelper != null)
                         {
                             using (MiniProfiler.Current.Step("SiteUriKind - set cache"))
                             {

@@ -19,7 +19,7 @@ public class UriRepository(IGraphQlClient graphQlClient) : IUriRepository
         using (MiniProfiler.Current.Step($"{nameof(UriRepository)}.{nameof(GetUriKindAsync)}(input = '{input}')"))
         {
             // Uses the string overload, so only HTTP status is checked; GraphQL errors in a 200
-            // body are not turned into a failure here.
+            // body are not turned into a failure here, unless they leave no uri.
             var response = await _graphQlClient.ExecuteAsync(@"
                 query($Url: String!, $PartnerAccessToken: String) {
                     uri(url: $Url, partnerAccessToken: $PartnerAccessToken) {
@@ -42,8 +42,12 @@ public class UriRepository(IGraphQlClient graphQlClient) : IUriRepository
             // JsonPropertyName attributes on the response types.
             var responseData = JsonSerializer.Deserialize<GraphResponse<UriKindResponseData>>(response.Content);
 
-            // If the server returns no uri, Data.Uri is null and this mapping throws instead of
-            // returning an error result.
+            // A URL whose kind the server does not know comes back with no uri.
+            if (responseData?.Data?.Uri == null)
+            {
+                return Result.Error<SiteUriKind>($"[URL] - The kind of '{input.Url}' is unknown.", 404);
+            }
+
             return Result.Success(new SiteUriKind
             {
                 Kind = responseData.Data.Uri.Kind,

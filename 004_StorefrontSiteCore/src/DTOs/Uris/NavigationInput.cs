@@ -36,6 +36,9 @@ namespace Storefront.Site.Core.DTOs.Uris
                         var filter = item.Split("__");
                         if (filter.Length < 2)
                             filter = item.Split(":");
+                        // An entry with neither separator is skipped, and the rest are kept.
+                        if (filter.Length < 2)
+                            continue;
 
                         // Only the value after the first separator is kept; later parts are
                         // dropped.
