@@ -23,12 +23,6 @@ public class StoreComponent : IScriptCustomFunction
     /// an hour to show.
     /// </summary>
     private static readonly MemoryCacheEntryOptions CacheOptions = new MemoryCacheEntryOptions().SetAbsoluteExpiration(TimeSpan.FromHours(1));
-    /// <summary>
-    /// One shared empty scope, pushed in place of the caller's variables when a component does not
-    /// inherit them.
-    /// </summary>
-    private static readonly ScriptObject Placeholder = new ScriptObject();
-
     private readonly ComponentCreationSetting _componentCreation;
 
     /// <summary>
@@ -85,8 +79,9 @@ public class StoreComponent : IScriptCustomFunction
             // Pop Variable Arguments
             storeVariables = context.PopGlobal();
 
-            // Push the Placeholder (Start Area with empty variables)
-            context.PushGlobal(Placeholder);
+            // Push a new Placeholder for this call (Start Area with empty variables), so what the
+            // component assigns stays in it
+            context.PushGlobal(new ScriptObject());
         }
 
         // Arguments are pushed only when there are any, and the finally block repeats this same
@@ -97,13 +92,15 @@ public class StoreComponent : IScriptCustomFunction
             context.PushGlobal(arguments.ScriptObject);
         }
 
-        // Counts nesting depth against RecursiveLimit, so a component that calls itself fails
-        // instead of overflowing the stack.
-        context.EnterRecursive(callerContext);
         context.PushOutput();
 
         try
         {
+            // Counts nesting depth against RecursiveLimit, so a component that calls itself fails
+            // instead of overflowing the stack; past the limit, the finally block still undoes the
+            // setup above.
+            context.EnterRecursive(callerContext);
+
             object result;
             using (MiniProfiler.Current.Step($"Component Render - {FunctionName}"))
             {
@@ -115,10 +112,10 @@ public class StoreComponent : IScriptCustomFunction
         catch (Scriban.Syntax.ScriptRuntimeException ex)
         {
             // Argument errors from inside the component are rethrown with the calling target and
-            // component path. This branch assumes the caller is a function call.
+            // component path; a component used as a plain variable is named by its node.
             if (ex.InnerException is not null && ex.InnerException.GetType() == typeof(Scriban.Syntax.ScriptArgumentException))
             {
-                throw new ScriptArgumentException(1, $"{((ScriptFunctionCall)callerContext).Target} (File: {_componentCreation.Path}) {ex.Message}");
+                throw new ScriptArgumentException(1, $"{(callerContext as ScriptFunctionCall)?.Target ?? callerContext} (File: {_componentCreation.Path}) {ex.Message}");
             }
 
             // Recursion-limit errors skip the variable-style wrap so they are not labelled with

@@ -108,6 +108,15 @@ public class RenderApiTests
     }
 
     [Fact]
+    public async Task A_component_of_its_own_scope_keeps_what_it_assigns_to_its_own_call()
+    {
+        var (status, html) = await Post($"/email/unsaved?{Theme}&emailType=order_confirmation",
+            new { template = "{{ visit_counter }}/{{ visit_counter }}", data = new { } });
+
+        Assert.Equal((HttpStatusCode.OK, "1/1"), (status, html));
+    }
+
+    [Fact]
     public async Task An_unsaved_email_renders_the_text_given()
     {
         var (status, html) = await Post($"/email/unsaved?{Theme}&emailType=order_confirmation",

@@ -56,7 +56,7 @@ public class TemplateService : ITemplateService
 			// Find the specific email by type
 			var emailSetting =
 				emailSettingsResult.Content.FirstOrDefault(x =>
-					x.Type.Equals(emailType, StringComparison.InvariantCultureIgnoreCase));
+					string.Equals(x.Type, emailType, StringComparison.InvariantCultureIgnoreCase));
 			// Type matching ignores case, and the first matching entry wins when types repeat; an
 			// entry with a blank path counts as not found.
 			if (emailSetting == null || string.IsNullOrWhiteSpace(emailSetting.Path))
@@ -315,7 +315,7 @@ public class TemplateService : ITemplateService
 			    return Result.Error<(object? settings, List<ComponentCreationSetting>? componentsSettings)>(componentsSettingsResult.ErrorMessage, componentsSettingsResult.Exception, 500);
 			}
 			// Duplicate names are kept; both entries reach the renderer in this order.
-			componentSettings.AddRange(componentsSettingsResult.Content);
+			componentSettings.AddRange(componentsSettingsResult.Content ?? new List<ComponentCreationSetting>());
 
 			return (
 				(object? settings, List<ComponentCreationSetting>? componentsSettings))(

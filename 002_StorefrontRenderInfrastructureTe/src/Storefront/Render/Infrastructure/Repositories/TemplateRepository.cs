@@ -189,19 +189,26 @@ public class TemplateRepository(HttpClient httpClient, ICacheHelper cacheHelper)
 
     /// <summary>
     /// Expects a JSON error body. It returns error.message when present, otherwise the raw JSON. A
-    /// body that is not JSON makes Parse throw.
+    /// body that is not JSON, or none, gives the status code and its name.
     /// </summary>
     private static string GetErrorMessage(HttpResponseMessage response)
     {
         using var contentStream = response.Content.ReadAsStream();
-        using var jsonDoc = JsonDocument.Parse(contentStream);
-
-        if (jsonDoc.RootElement.TryGetProperty("error", out var error) &&
-            error.TryGetProperty("message", out var message))
+        try
         {
-            return message.GetString()!;
-        }
+            using var jsonDoc = JsonDocument.Parse(contentStream);
 
-        return jsonDoc.RootElement.GetRawText();
+            if (jsonDoc.RootElement.TryGetProperty("error", out var error) &&
+                error.TryGetProperty("message", out var message))
+            {
+                return message.GetString()!;
+            }
+
+            return jsonDoc.RootElement.GetRawText();
+        }
+        catch (JsonException)
+        {
+            return $"{(int)response.StatusCode} {response.StatusCode}";
+        }
     }
 }
