@@ -270,18 +270,15 @@ namespace Storefront.Site.Core.Services
                        .Replace("hlog.", string.Empty)
                        .Replace("/", string.Empty));
 
-            // A host that starts with one of these store subdomains loses it.
+            // A host that starts with one of these store subdomains loses it, and only it, so
+            // "loja.minhaloja.com.br" gives "minhaloja.com.br".
             if (host.StartsWith("lojas.")
                 || host.StartsWith("loja.")
                 || host.StartsWith("shop.")
                 || host.StartsWith("portalvendas.")
                 || host.StartsWith("marketplace."))
             {
-                host = string.Concat(host.Replace("lojas.", string.Empty)
-                           .Replace("loja.", string.Empty)
-                           .Replace("shop.", string.Empty)
-                           .Replace("portalvendas.", string.Empty)
-                           .Replace("marketplace.", string.Empty));
+                host = host.Substring(host.IndexOf('.') + 1);
             }
 
             return host;
