@@ -217,7 +217,7 @@ public class TemplateService : ITemplateService
 		bool? isPreview = null,
 		string? templatePath = null)
 	{
-		var settingsAndComponentsResult = GetSettingsAndComponentsAsync(store, theme, useFileServer);
+		var settingsAndComponentsResult = GetSettingsAndComponents(store, theme, useFileServer);
 		if (!settingsAndComponentsResult.IsSuccess)
 		{
 			return Result.Error<string>(settingsAndComponentsResult.ErrorMessage, settingsAndComponentsResult.Exception, 500);
@@ -239,7 +239,7 @@ public class TemplateService : ITemplateService
 		bool? isPreview = null,
 		string? templatePath = null)
 	{
-		var settingsAndComponentsResult = GetSettingsAndComponentsAsync(store, theme, useFileServer);
+		var settingsAndComponentsResult = GetSettingsAndComponents(store, theme, useFileServer);
 		if (!settingsAndComponentsResult.IsSuccess)
 		{
 			return Result.Error<string>(settingsAndComponentsResult.ErrorMessage, settingsAndComponentsResult.Exception, 500);
@@ -259,7 +259,7 @@ public class TemplateService : ITemplateService
 		string theme,
 		bool useFileServer)
 	{
-		var settingsAndComponentsResult = GetSettingsAndComponentsAsync(store, theme, useFileServer);
+		var settingsAndComponentsResult = GetSettingsAndComponents(store, theme, useFileServer);
 		if (!settingsAndComponentsResult.IsSuccess)
 		{
 			return Result.Error<string>(settingsAndComponentsResult.ErrorMessage, settingsAndComponentsResult.Exception, 500);
@@ -272,10 +272,10 @@ public class TemplateService : ITemplateService
 	}
 
 	/// <summary>
-	/// Despite the name this runs synchronously. Loads theme settings, then the shared component
-	/// list, then the theme's own, and concatenates them with shared ones first.
+	/// Loads theme settings, then the shared component list, then the theme's own, and
+	/// concatenates them with shared ones first.
 	/// </summary>
-	private Result<(object? settings, List<ComponentCreationSetting>? componentsSettings)> GetSettingsAndComponentsAsync(
+	private Result<(object? settings, List<ComponentCreationSetting>? componentsSettings)> GetSettingsAndComponents(
 		string store, string theme, bool useFileServer)
 	{
 		using (MiniProfiler.Current.Step("Get Settings And Components Json"))
@@ -317,10 +317,7 @@ public class TemplateService : ITemplateService
 			// Duplicate names are kept; both entries reach the renderer in this order.
 			componentSettings.AddRange(componentsSettingsResult.Content ?? new List<ComponentCreationSetting>());
 
-			return (
-				(object? settings, List<ComponentCreationSetting>? componentsSettings))(
-				settingsPageResult.Content.ToScribanObject(),
-				componentSettings);
+			return (settingsPageResult.Content.ToScribanObject(), componentSettings);
 		}
 	}
 }
