@@ -62,7 +62,7 @@ public class TemplateRepository(HttpClient httpClient, ICacheHelper cacheHelper)
 
         return modelResult.IsFailed ? 
             Result.Error<object>(modelResult.ErrorMessage, modelResult.Exception) : 
-            Result.Success((object)modelResult.Content.ToDictionary());
+            Result.Success(modelResult.Content.ToDictionary());
     }
 
     private HttpResponseMessage MakeRequest(string store, string area, string theme, string path, bool useFileServer)
@@ -108,7 +108,7 @@ public class TemplateRepository(HttpClient httpClient, ICacheHelper cacheHelper)
                 // Only a null means a miss. An empty string from the cache is returned as a hit.
                 if (!Equals(cachedText, null))
                 {
-                    return (Result<string>)cachedText;
+                    return cachedText;
                 }
             }
             catch (Exception ex)
@@ -143,7 +143,7 @@ public class TemplateRepository(HttpClient httpClient, ICacheHelper cacheHelper)
         // new request.
         if (obj != null && !Equals(obj, default(T)))
         {
-            return (Result<T>)obj;
+            return obj;
         }
 
         // This marker lives under its own key, so a 404 short-circuits later calls for an hour

@@ -74,7 +74,7 @@ public class TemplateRenderer : ITemplateRenderer
         {
             IsPreview = isPreview ?? false,
             Settings = settings,
-            Store = data is { } d && d.TryGetProperty("store", out var store1) ? store1.ToScribanObject() : null,
+            Store = data is { } d && d.TryGetProperty("store", out var storeData) ? storeData.ToScribanObject() : null,
         };
 
         return Render(
@@ -104,7 +104,7 @@ public class TemplateRenderer : ITemplateRenderer
         {
             IsPreview = isPreview ?? false,
             Settings = settings,
-            Store = data is { } d && d.TryGetProperty("store", out var store1) ? store1.ToScribanObject() : null,
+            Store = data is { } d && d.TryGetProperty("store", out var storeData) ? storeData.ToScribanObject() : null,
         };
 
         return await RenderAsync(
@@ -194,9 +194,9 @@ public class TemplateRenderer : ITemplateRenderer
             #endregion
 
             // Page Data
-            var store = new ScriptObject();
-            store.Import(templateVariables);
-            templateContext.PushGlobal(store);
+            var pageVariables = new ScriptObject();
+            pageVariables.Import(templateVariables);
+            templateContext.PushGlobal(pageVariables);
 
             // Api Data
             var requestData = new ScriptObject();

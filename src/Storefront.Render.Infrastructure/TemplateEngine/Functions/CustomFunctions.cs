@@ -55,9 +55,9 @@ public class CustomFunctions : ScriptObject
 
                 var dictionary = memoryCache.Get<Dictionary<string, object>>(dictionaryKey);
 
-                var haveDictionaryFromCache = dictionary != null;
+                var hasDictionary = dictionary != null;
 
-                if (!haveDictionaryFromCache)
+                if (!hasDictionary)
                 {
                     var repo = scribanContext.ServiceProvider.GetRequiredService<ITemplateRepository>();
 
@@ -65,9 +65,9 @@ public class CustomFunctions : ScriptObject
                     // holds.
                     Result<object> result = repo.GetLanguageTemplate(scribanContext.Store, scribanContext.Theme, locale, true);
 
-                    haveDictionaryFromCache = result.IsSuccess;
+                    hasDictionary = result.IsSuccess;
 
-                    if (haveDictionaryFromCache)
+                    if (hasDictionary)
                     {
                         dictionary = (Dictionary<string, object>)result.Content!;
                         memoryCache.Add(dictionaryKey, dictionary);
@@ -80,7 +80,7 @@ public class CustomFunctions : ScriptObject
                     }
                 }
 
-                if (!haveDictionaryFromCache)
+                if (!hasDictionary)
                 {
                     // Dicionário de idioma não localizado. Devolve o texto default.
                     return text;

@@ -14,16 +14,16 @@ public class DebugFunctions: ScriptObject
     /// </summary>
     public static string Log(object obj, string? nomeVariavel = null)
     {
-        var jsonToJson = JsonSerializer.Serialize(obj);
+        var json = JsonSerializer.Serialize(obj);
         string response = "<script>\n";
         if (nomeVariavel != null)
         {
-            response += $"let {nomeVariavel} = {jsonToJson};";
+            response += $"let {nomeVariavel} = {json};";
             response += $"console.log(\"{nomeVariavel}\",{nomeVariavel});";
         }
         else
         {
-            response += $"console.log(" + jsonToJson + ");";
+            response += $"console.log(" + json + ");";
         }
 
         response += "\n</script>";
