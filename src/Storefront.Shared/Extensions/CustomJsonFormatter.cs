@@ -56,7 +56,7 @@ namespace Storefront.Shared.Extensions
                 // "@@x", which keeps them apart from reserved keys.
                 if (name.Length > 0 && name[0] == '@')
                 {
-                    name = '@' + name.ToString();
+                    name = '@' + name;
                 }
 
                 output.Write(',');

@@ -39,12 +39,12 @@ namespace Storefront.Shared.Extensions
             loggerConfiguration.ReadFrom.Configuration(configuration);
 
             // Startup fails when ServiceName is missing, so every event carries service_name.
-            var environmentName = serilogConfiguration["ServiceName"];
-            if (string.IsNullOrEmpty(environmentName))
+            var serviceName = serilogConfiguration["ServiceName"];
+            if (string.IsNullOrEmpty(serviceName))
             {
                 throw new ArgumentException("ServiceName is required on AppSettings:Serilog:ServiceName");
             }
-            loggerConfiguration.Enrich.WithProperty("service_name", environmentName);
+            loggerConfiguration.Enrich.WithProperty("service_name", serviceName);
             loggerConfiguration.Enrich.WithProperty("machine_name", Environment.MachineName);
             // FromLogContext is needed for the remote_ip property pushed by LoggingMiddleware.
             loggerConfiguration.Enrich.FromLogContext();

@@ -126,8 +126,7 @@ namespace Storefront.Shared.Helpers
         {
             try
             {
-                var content = await _dcache.GetAsync(cacheKey.ToLower());
-                return content ?? null;
+                return await _dcache.GetAsync(cacheKey.ToLower());
             }
             catch (Exception ex)
             {
