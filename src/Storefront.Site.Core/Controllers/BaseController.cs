@@ -172,7 +172,7 @@ public class BaseController : Controller
     {
         using var profilerStep = MiniProfiler.Current.Step($"{nameof(BaseController)}.{nameof(ValidateProductRedirectAsync)}(path = '{path}', productAlias = {productAlias})");
 
-        var productUrlMode = (ProductUrlMode)(_store.AdminSettings != null ? _store.AdminSettings.ProductUrlMode : ProductUrlMode.ProductWithAlias);
+        var productUrlMode = _store.AdminSettings != null ? _store.AdminSettings.ProductUrlMode : ProductUrlMode.ProductWithAlias;
 
         if (productUrlMode.Equals(ProductUrlMode.ProductWithAlias))
         {
@@ -224,15 +224,12 @@ public class BaseController : Controller
         var filters = productInputsInfo.BuildFilters();
         var (minPrice, maxPrice) = productInputsInfo.BuildPriceFilter();
 
-        var hotSiteResult = await _pageService.BuildHotsitePage(any, hotsiteSubtype, filters, productInputsInfo.Pagina, productInputsInfo.Tamanho, sort: productInputsInfo.Ordenacao, minimumPrice: minPrice, maximumPrice: maxPrice);
-
-        return hotSiteResult;
+        return await _pageService.BuildHotsitePage(any, hotsiteSubtype, filters, productInputsInfo.Pagina, productInputsInfo.Tamanho, sort: productInputsInfo.Ordenacao, minimumPrice: minPrice, maximumPrice: maxPrice);
     }
 
     protected async Task<Result<string>> BuildBuylistPage(string any)
     {
-        var buyListResult = await _pageService.BuildBuylistPage(any);
-        return buyListResult;
+        return await _pageService.BuildBuylistPage(any);
     }
 
     protected async Task<IActionResult> CheckRootForFiles(string path)

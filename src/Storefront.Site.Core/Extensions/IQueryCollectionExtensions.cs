@@ -18,8 +18,7 @@ public static class IQueryCollectionExtensions
             {
                 try
                 {
-                    T? parsed = (T?)Convert.ChangeType(s, typeof(T));
-                    list.Add(parsed);
+                    list.Add((T?)Convert.ChangeType(s, typeof(T)));
                 }
                 catch (Exception)
                 {

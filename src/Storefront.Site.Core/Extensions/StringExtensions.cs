@@ -45,9 +45,8 @@ public static class StringExtensions
         // Takes the text after the last hyphen, so "blue-shirt-42" gives "42"; with no hyphen the
         // whole string comes back.
         var parts = str.Split("-");
-        var id = parts.Last();
 
-        return id;
+        return parts.Last();
     }
 
     /// <summary>
@@ -63,9 +62,7 @@ public static class StringExtensions
         {
             // Each alternative is checked on its own, with its slashes trimmed, and any one match
             // is enough.
-            var foundMatch = identifiers.Any(id => id.Trim('/').IsMatchUrl(url));
-
-            return foundMatch;
+            return identifiers.Any(id => id.Trim('/').IsMatchUrl(url));
         }
 
         if (pageIdentifier == "*")

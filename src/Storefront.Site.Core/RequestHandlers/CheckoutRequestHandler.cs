@@ -124,22 +124,22 @@ public class CheckoutRequestHandler
 
         async Task<Result<string>> BuildCheckoutPage(Entities.Settings.PageSetting pageSetting, Entities.Settings.Route route, string? customerAccessToken)
         {
-            Guid cartoriaId;
+            Guid cartId;
             // The cart that the validation middleware issued for this request comes first; else a
             // missing or unparsable cart cookie gets a fresh id, which is written back so later
             // requests reuse the same cart.
             if (context.Items["carrinho-id"] is Guid issuedGuid)
             {
-                cartoriaId = issuedGuid;
+                cartId = issuedGuid;
             }
             else if (context.Request.Cookies.TryGetValue("carrinho-id", out var cookieValue) && Guid.TryParse(cookieValue, out var cookieGuid))
             {
-                cartoriaId = cookieGuid;
+                cartId = cookieGuid;
             }
             else
             {
-                cartoriaId = Guid.NewGuid();
-                context.Response.Cookies.Append("carrinho-id", cartoriaId.ToString());
+                cartId = Guid.NewGuid();
+                context.Response.Cookies.Append("carrinho-id", cartId.ToString());
             }
 
             var parameters = GetParameters(route);
@@ -148,7 +148,7 @@ public class CheckoutRequestHandler
                 pageSetting,
                 route,
                 customerAccessToken,
-                cartoriaId,
+                cartId,
                 parameters);
         }
 

@@ -29,10 +29,10 @@ namespace Storefront.Site.Core.Services
             IHttpContextAccessor httpContextAccessor, Shared.Interfaces.ICacheHelper? cacheHelper = null)
         {
             // The domain is always built with https, whatever scheme the request arrived on.
-            var domain = $"https://{httpContextAccessor.HttpContext.Request.Host.ToString()}";
+            var domain = $"https://{httpContextAccessor.HttpContext.Request.Host}";
             // A root path becomes an empty string so that "/" is not added to the site URL; any
             // other path is kept as sent.
-            var siteUrl = httpContextAccessor.HttpContext.Request.Path.Value == "/" ? string.Empty : httpContextAccessor.HttpContext.Request.Path.Value;
+            var path = httpContextAccessor.HttpContext.Request.Path.Value == "/" ? string.Empty : httpContextAccessor.HttpContext.Request.Path.Value;
 
             _filesRepository = filesRepository;
             _queryResultRepository = queryResultRepository;
@@ -40,7 +40,7 @@ namespace Storefront.Site.Core.Services
             _cacheHelper = cacheHelper;
             _store = store;
 
-            var pageInjectedUrls = new PageInjectedUrls(store, domain, siteUrl);
+            var pageInjectedUrls = new PageInjectedUrls(store, domain, path);
             _pageInjectedSettings = new PageInjectedSettings(store, pageInjectedUrls);
         }
 

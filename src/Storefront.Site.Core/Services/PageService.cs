@@ -73,13 +73,13 @@ public class PageService : IPageService
     /// </summary>
     public PageService(
         IRenderRepository renderRepository,
-        IGraphQlClient _graphQlClient,
+        IGraphQlClient graphQlClient,
         IQueryResultRepository queryResultRepository,
         IHttpContextAccessor httpContextAccessor,
         IFilesRepository filesRepository,
         IPartnerService partnerService,
         IStore store
-    ) : this(renderRepository, _graphQlClient, queryResultRepository, httpContextAccessor, filesRepository, partnerService, null, store)
+    ) : this(renderRepository, graphQlClient, queryResultRepository, httpContextAccessor, filesRepository, partnerService, null, store)
     {
     }
 
@@ -256,16 +256,16 @@ public class PageService : IPageService
 
             // The url and product fields are rendered into the page but are not part of the cache
             // key. The first missing URL rendered is what gets cached.
-            var result1 = await _renderRepository.RenderPage(pageSetting, pageContext);
+            var pageResult = await _renderRepository.RenderPage(pageSetting, pageContext);
 
             if(!_store.IsLocal)
             {
                 // Only successful renders are cached, so a failure is retried on the next request.
-                if(result1.IsSuccess)
-                    await _cacheHelper.Set(notFoundCacheKey, result1, TimeSpan.FromHours(1));
+                if(pageResult.IsSuccess)
+                    await _cacheHelper.Set(notFoundCacheKey, pageResult, TimeSpan.FromHours(1));
             }
 
-            return result1;
+            return pageResult;
         }
         catch (Exception ex)
         {
@@ -288,7 +288,7 @@ public class PageService : IPageService
             // from the region_id parameter, and the new token must reach the product query.
             await ValidatePartnerByRegionAsync();
 
-            var input = new { url, productId, partnerAccessToken = this._store.PartnerAccessToken, scriptPageType = GetScriptPageTypes(pageKind, url), selections =  selections};
+            var input = new { url, productId, partnerAccessToken = this._store.PartnerAccessToken, scriptPageType = GetScriptPageTypes(pageKind, url), selections };
             // When categoriesIds is null, the categories are looked up by product id to choose a
             // category-specific product page.
             var pageSettingsResult = await GetPageSettingsAndQueryResult(pageKind, input, productId: productId, url: url, categoriesIds: categoriesIds);
@@ -746,7 +746,7 @@ public class PageService : IPageService
     {
         try
         {
-            if (_httpContextAccessor.HttpContext?.Request.Query.ContainsKey("region_id").Equals(true) != true)
+            if (_httpContextAccessor.HttpContext?.Request.Query.ContainsKey("region_id") != true)
                 return;
 
             if (!long.TryParse(_httpContextAccessor.HttpContext?.Request.Query["region_id"], out var regionId))
@@ -770,9 +770,9 @@ public class PageService : IPageService
 
             using var doc = JsonDocument.Parse(result.Content.ToString());
 
-            if (doc.RootElement.TryGetProperty("partnerByRegion", out var product) &&
-                product.ValueKind != JsonValueKind.Null &&
-                product.TryGetProperty("partnerAccessToken", out var partnerAccessTokenElement))
+            if (doc.RootElement.TryGetProperty("partnerByRegion", out var partner) &&
+                partner.ValueKind != JsonValueKind.Null &&
+                partner.TryGetProperty("partnerAccessToken", out var partnerAccessTokenElement))
             {
                 // The store token is updated for the rest of this request, and the cookie carries
                 // the choice to later requests.

@@ -28,18 +28,18 @@ namespace Storefront.Site.Core.Services
         /// The cache helper may be null when the legacy constructor is used; only the non-local
         /// path of SetPartnerAccessTokenCookie reads it, and skips it when null.
         /// </summary>
-        public PartnerService(IQueryResultRepository queryResultRepository, ISettingsRepository settingsRepositor, IHttpContextAccessor httpContextAccessor, IStore store, ICacheHelper cacheHelper)
+        public PartnerService(IQueryResultRepository queryResultRepository, ISettingsRepository settingsRepository, IHttpContextAccessor httpContextAccessor, IStore store, ICacheHelper cacheHelper)
         {
             _queryResultRepository = queryResultRepository;
-            _settingsRepository = settingsRepositor;
+            _settingsRepository = settingsRepository;
             _httpContextAccessor = httpContextAccessor;
             _store = store;
             _cacheHelper = cacheHelper;
         }
 
         // Manter para não quebrar dependências legadas
-        public PartnerService(IQueryResultRepository queryResultRepository, ISettingsRepository settingsRepositor, IHttpContextAccessor httpContextAccessor, IStore store)
-            : this(queryResultRepository, settingsRepositor, httpContextAccessor, store, null)
+        public PartnerService(IQueryResultRepository queryResultRepository, ISettingsRepository settingsRepository, IHttpContextAccessor httpContextAccessor, IStore store)
+            : this(queryResultRepository, settingsRepository, httpContextAccessor, store, null)
         {
         }
 
@@ -263,12 +263,12 @@ namespace Storefront.Site.Core.Services
                 return string.Empty;
             }
 
-            host = string.Concat(host.Replace("https://", string.Empty)
+            host = host.Replace("https://", string.Empty)
                        .Replace("http://", string.Empty)
                        .Replace("www.", string.Empty)
                        .Replace("www2.", string.Empty)
                        .Replace("hlog.", string.Empty)
-                       .Replace("/", string.Empty));
+                       .Replace("/", string.Empty);
 
             // A host that starts with one of these store subdomains loses it, and only it, so
             // "loja.minhaloja.com.br" gives "minhaloja.com.br".

@@ -22,7 +22,7 @@ namespace Storefront.Site.Core.DTOs.Uris
 
         public List<FilterInput> BuildFilters()
         {
-            using var _ = global::StackExchange.Profiling.MiniProfiler.Current.Step("Build filters");
+            using var _ = MiniProfiler.Current.Step("Build filters");
             var filters = new List<FilterInput>();
 
             try
@@ -57,7 +57,7 @@ namespace Storefront.Site.Core.DTOs.Uris
 
         public (decimal?, decimal?) BuildPriceFilter()
         {
-            using var _ = global::StackExchange.Profiling.MiniProfiler.Current.Step("Build price filters");
+            using var _ = MiniProfiler.Current.Step("Build price filters");
             decimal? minValue = null;
             decimal? maxValue = null;
 

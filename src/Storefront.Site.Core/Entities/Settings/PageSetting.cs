@@ -78,8 +78,8 @@ namespace Storefront.Site.Core.Entities.Settings
             var customPage = Customs?
                 .Where(x => x.ProductIds?.Contains(productId) == true || 
                 x.UrlMatch?.IsMatchUrl(url) == true ||
-                ValidateCategoriesIds(x.CategoryIds as List<int>, categoriesIds))
-                .OrderByDescending(x => x.Priority)?
+                ValidateCategoriesIds(x.CategoryIds, categoriesIds))
+                .OrderByDescending(x => x.Priority)
                 .ThenBy(x => x.ProductIds is not null)
                 .FirstOrDefault();
             
