@@ -95,22 +95,22 @@ public class GraphQlClient : IGraphQlClient
             // The status code is not checked here; an error body is parsed the same way as a
             // success.
             await using var streamContent = await response.Content.ReadAsStreamAsync();
-            var customer = await JsonSerializer.DeserializeAsync<GraphResponse<T>>(streamContent);
-            if (customer is null)
+            var graphResponse = await JsonSerializer.DeserializeAsync<GraphResponse<T>>(streamContent);
+            if (graphResponse is null)
             {
                 return Result.Error<GraphResponse<T>>("Invalid response from API, content is null", 500);
             }
 
             // A response counts as failed only when it has errors and no data; partial data with
             // errors passes as success.
-            if (customer.Errors?.Any() == true && customer.Data is null)
+            if (graphResponse.Errors?.Any() == true && graphResponse.Data is null)
             {
                 // Repeated messages are collapsed, so three identical errors give one message.
-                var message = string.Join(" ", customer.Errors.Select(e => e.Message).Distinct());
+                var message = string.Join(" ", graphResponse.Errors.Select(e => e.Message).Distinct());
                 return Result.Error<GraphResponse<T>>(message, 500);
             }
 
-            return Result.Success(customer);
+            return Result.Success(graphResponse);
         }
         catch (Exception exception)
         {
@@ -135,13 +135,13 @@ public class GraphQlClient : IGraphQlClient
     {
         try
         {
-            var xpto = await response.Content.ReadAsStreamAsync();
+            var content = await response.Content.ReadAsStreamAsync();
 
-            if ((await JsonDocument.ParseAsync(xpto)).RootElement.TryGetProperty("errors", out JsonElement erros))
+            if ((await JsonDocument.ParseAsync(content)).RootElement.TryGetProperty("errors", out JsonElement errors))
             {
                 var list = new List<string>();
 
-                foreach (var item in erros.EnumerateArray())
+                foreach (var item in errors.EnumerateArray())
                 {
                     if (item.TryGetProperty("message", out var message))
                     {
@@ -159,7 +159,7 @@ public class GraphQlClient : IGraphQlClient
 
     private static HttpRequestMessage BuildRequestMessage(string query, object? variables)
     {
-        var plugins = new GraphQLRequest
+        var graphQlRequest = new GraphQLRequest
         {
             Query = query,
             Variables = variables
@@ -168,7 +168,7 @@ public class GraphQlClient : IGraphQlClient
         return new HttpRequestMessage
         {
             Method = HttpMethod.Post,
-            Content = new StringContent(JsonSerializer.Serialize(plugins, _jsonOptions),
+            Content = new StringContent(JsonSerializer.Serialize(graphQlRequest, _jsonOptions),
                                         Encoding.UTF8,
                                         "application/json")
         };
